@@ -185,7 +185,7 @@ public sealed class CraftingChestSorter : BaseUnityPlugin
 
     private void OnDestroy()
     {
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(Id);
         Requests.Clear();
         instance = null;
     }

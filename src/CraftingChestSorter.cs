@@ -440,7 +440,7 @@ public sealed class CraftingChestSorter : BaseUnityPlugin
                 {
                     var request = new OpenRequest();
                     Requests[chest] = request;
-                    view.InvokeRPC("RPC_RequestOpen", player.GetPlayerID());
+                    view.InvokeRPC("RequestOpen", player.GetPlayerID());
                     float deadline = Time.realtimeSinceStartup + 2f;
                     // Polls each frame for up to two real-time seconds; ends on a manual open, a
                     // denial, a grant with ownership arrived, or a stale run; a grant before

@@ -168,7 +168,6 @@ public class Inventory
             item.m_worldLevel = pkg.ReadInt();
             item.m_equipped = pkg.ReadBool();
         }
-        m_onChanged?.Invoke();
     }
 
     private ItemDrop.ItemData Create(string name, int stack, int x, int y)

@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using HarmonyLib;
-using UnityEngine;
 
 namespace CyvaNia.CraftingChestSorter;
 

@@ -2,9 +2,6 @@
  * Holds one switch per transferable category, filled from config, and answers whether a classified
  * item may move.
  */
-using HarmonyLib;
-using UnityEngine;
-
 namespace CyvaNia.CraftingChestSorter;
 
 internal sealed class TransferOptions

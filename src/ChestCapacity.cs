@@ -38,7 +38,7 @@ internal static class ChestCapacity
         IEnumerable<long> available = inventory
             .GetAllItems()
             .Where(existing => Same(existing, item))
-            .Select(existing => (long)(int)StackLimit.Invoke(null, new object[] { existing, inventory }) - (long)existing.m_stack);
+            .Select(existing => (long)(int)StackLimit.Invoke(null, new object[] { existing, inventory }) - existing.m_stack);
 
         return TransferRules.Fits(
             item.m_stack,

@@ -161,11 +161,11 @@ public sealed class CraftingChestSorter : BaseUnityPlugin
             try
             {
                 var method = AccessTools.Method(type, "GetSelectedLanguage", Type.EmptyTypes);
-                object instance = method?.IsStatic == false
+                object localization = method?.IsStatic == false
                     ? AccessTools.PropertyGetter(type, "instance")?.Invoke(null, null)
                     : null;
-                if (method != null && (method.IsStatic || instance != null))
-                    language = method.Invoke(instance, null) as string ?? language;
+                if (method != null && (method.IsStatic || localization != null))
+                    language = method.Invoke(localization, null) as string ?? language;
             }
             catch (Exception)
             {

@@ -14,7 +14,7 @@ namespace CyvaNia.CraftingChestSorter;
 internal static class ChestCapacity
 {
     private static readonly FieldInfo WorldLevel = typeof(ItemDrop.ItemData).GetField("m_worldLevel", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-    private static MethodInfo StackLimit;
+    private static MethodInfo stackLimit;
     /// <summary>
     /// Set on the first call so the type lookup runs only once, even when it finds nothing.
     /// </summary>
@@ -25,20 +25,20 @@ internal static class ChestCapacity
         if (!resolved)
         {
             resolved = true;
-            StackLimit = AccessTools
+            stackLimit = AccessTools
                 .TypeByName("CyvaNia.ChestStacks.ChestPatches")?
                 .GetMethod("ItemLimit", BindingFlags.NonPublic | BindingFlags.Static);
         }
 
-        if (StackLimit == null)
+        if (stackLimit == null)
             return inventory.CanAddItem(item, item.m_stack);
 
-        var maximumStack = (int)StackLimit.Invoke(null, new object[] { item, inventory });
+        var maximumStack = (int)stackLimit.Invoke(null, new object[] { item, inventory });
         // Free room per matching stack, computed in long: a limit of 50 on a stack of 30 gives 20.
         IEnumerable<long> available = inventory
             .GetAllItems()
             .Where(existing => Same(existing, item))
-            .Select(existing => (long)(int)StackLimit.Invoke(null, new object[] { existing, inventory }) - existing.m_stack);
+            .Select(existing => (long)(int)stackLimit.Invoke(null, new object[] { existing, inventory }) - existing.m_stack);
 
         return TransferRules.Fits(
             item.m_stack,

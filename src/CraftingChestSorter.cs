@@ -342,8 +342,7 @@ public sealed class CraftingChestSorter : BaseUnityPlugin
             .OrderBy(chest => (chest.transform.position - origin).sqrMagnitude)
             .ToArray();
 
-        ItemDrop.ItemData[] sourceItems = source.GetAllItems().ToArray();
-        foreach (var item in sourceItems)
+        foreach (var item in source.GetAllItems().ToArray())
         {
             if (!IsEligible(item))
                 continue;
